@@ -228,6 +228,12 @@ namespace CursedWordsOrigins
                 HasOnlyCompatibleTags(item.DependencyTags);
         }
 
+        // A missing tag list has no incompatible tag.
+        static bool HasOnlyCompatibleTags(List<ItemTag> tags)
+        {
+            return tags == null || tags.All(CompatibleTags.Contains);
+        }
+
         static bool IsAtMaxUpgradeLevel(Item item)
         {
             // Stamps never count as maxed, so stamp offers are never rejected for being at the
