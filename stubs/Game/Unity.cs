@@ -250,7 +250,13 @@ namespace UnityEngine
             return frames;
         }
 
-        public static void StopAll() => Running.Clear();
+        /// <summary>Ends every coroutine, disposing its iterators so their finally blocks run.</summary>
+        public static void StopAll()
+        {
+            foreach (IEnumerator frame in Running.SelectMany(coroutine => coroutine.Frames))
+                (frame as IDisposable)?.Dispose();
+            Running.Clear();
+        }
 
         private static void Advance(Coroutine coroutine)
         {

@@ -42,12 +42,20 @@ namespace CursedWordsOrigins.Tests
             Log.Clear();
         }
 
+        /// <summary>Completes the quests and saves, as a won quest run does.</summary>
+        protected static void Complete(params OriginsPinQuest[] quests)
+        {
+            foreach (OriginsPinQuest quest in quests)
+                quest.IsCompleted = true;
+            SaveManager.Save();
+        }
+
         protected static T Quest<T>() where T : OriginsPinQuest => ChallengeUtils.ModdedChallenges.OfType<T>().Single();
 
-        /// <summary>Steps frames until the coroutines end, clicking once each time a new line shows.</summary>
+        /// <summary>Steps frames until the coroutines end, clicking once for the line showing and each new one.</summary>
         protected static void PlayDialogue(DialogueController dialogue, int maximumFrames = 2000)
         {
-            int shown = dialogue.Shown.Count;
+            int shown = -1;
             for (int frame = 0; frame < maximumFrames && CoroutineRunner.Count > 0; frame++)
             {
                 if (dialogue.Shown.Count > shown)
