@@ -394,8 +394,14 @@ public sealed class Bicycle : Pin { public Bicycle() : base("Bicycle", "Card sui
 public sealed class MahjongRedDragon : Pin { public MahjongRedDragon() : base("Mahjong Red Dragon", "Consumable tiles burn brighter.", ItemTag.Reroll, TileType.Red) { } }
 public sealed class WadOfCash : Pin { public WadOfCash() : base("Wad of Cash", "Money earns interest.", ItemTag.BonusNoUpgrade) { } }
 
-/// <summary>The levels it grants to the favourite sticker are its first component's VariableValue.</summary>
-public sealed class HumanHands : Pin { public HumanHands() : base("Human Hands", "Your favourite sticker and stamp get stronger.", ItemTag.ItemCounterModifier) { } }
+/// <summary>The levels it grants to the favourite sticker are its first component's VariableValue; the second is the stamp's.</summary>
+public sealed class HumanHands : Pin
+{
+    public HumanHands() : base("Human Hands", "Your favourite sticker and stamp get stronger.", ItemTag.ItemCounterModifier)
+    {
+        UpgradeableComponents.Add(new UpgradeableComponent(1, 1, 1));
+    }
+}
 
 /// <summary>At each encounter it remembers one owned sticker and one owned stamp, or null when none is owned.</summary>
 public sealed class RandomAccessMemory : Pin
