@@ -43,7 +43,7 @@ namespace CursedWordsOrigins.Tests
 
             var newspaper = new ItemInStock(new Newspaper());
             shop.PopulateStampInStock(new ItemInStock(new Onigiri()), 0);
-            shop.PopulateStickerInStock(newspaper, 0);
+            shop.PopulateStickerInStock(newspaper, 1);
             Assert.IsType<Newspaper>(newspaper.MyItem);
             Assert.Equal(6, newspaper.Cost);
             Assert.Equal(5, shop.StampsInStock[0].Cost);
