@@ -116,7 +116,6 @@ public sealed class ScoreCalcVizInfo
 public sealed class TileSelection
 {
     public Tile Tile;
-    public Vector2Int Coordinates => Tile.Coordinates;
     public TileSelection(Tile tile) => Tile = tile;
 }
 
@@ -193,17 +192,13 @@ public sealed class GridData
 public sealed class BoardGenVizInfo
 {
     public GridData Grid;
-    public string Message;
     public List<Tile> AffectedTiles;
-    public Item RelevantItem;
     public Tile[] PlayerConsumableTiles;
 
     public BoardGenVizInfo(GridData grid, string message, List<Tile> affectedTiles, bool isItemStep, Item relevantItem, bool isVoidStep, bool isCurseStep, bool isFinalStep, Tile[] playerConsumableTiles)
     {
         Grid = grid;
-        Message = message;
         AffectedTiles = affectedTiles;
-        RelevantItem = relevantItem;
         PlayerConsumableTiles = playerConsumableTiles;
     }
 }

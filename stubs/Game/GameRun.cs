@@ -165,7 +165,6 @@ public static class SceneNames
     public const string EncounterSceneName = "Encounter";
     public const string ShopSceneName = "Shop";
     public const string FinalBossSceneName = "FinalBoss";
-    public const string MainMenuSceneName = "MainMenu";
 }
 
 public sealed class Player

@@ -91,8 +91,6 @@ namespace UnityEngine
                 AddComponent(type);
         }
 
-        public GameObject() : this("New Game Object") { }
-
         private GameObject(string name, Transform transform)
         {
             this.name = name;
@@ -167,7 +165,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public int childCount => _children.Count;
         internal IReadOnlyList<Transform> Children => _children;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
@@ -177,9 +174,7 @@ namespace UnityEngine
             newParent?._children.Add(this);
         }
 
-        public Transform GetChild(int index) => _children[index];
         public Transform Find(string childName) => _children.FirstOrDefault(child => child.name == childName);
-        public int GetSiblingIndex() => parent == null ? 0 : parent._children.IndexOf(this);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public void SetSiblingIndex(int index)
@@ -214,7 +209,6 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal readonly Stack<IEnumerator> Frames = new Stack<IEnumerator>();
-        public bool IsDone => Frames.Count == 0;
     }
 
     /// <summary>
@@ -386,8 +380,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _random = new System.Random();
-        public static void InitState(int seed) => _random = new System.Random(seed);
+        private static readonly System.Random _random = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
     }
 }

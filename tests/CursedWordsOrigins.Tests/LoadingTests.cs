@@ -25,6 +25,8 @@ namespace CursedWordsOrigins.Tests
                     .Any(patch => patch.PatchMethod.DeclaringType == patchClass));
             Assert.Single(Harmony.GetPatchInfo(ScoreMethod).Transpilers);
             Assert.DoesNotContain(Log, line => line.Contains("Could not locate") || line.Contains("Applied CWAPI"));
+            foreach (var itemType in typeof(Plugin).Assembly.GetTypes().Where(type => typeof(CWAPI.Items.ModdedItem).IsAssignableFrom(type) && !type.IsAbstract))
+                Assert.Equal(1, ((CWAPI.Items.ModdedItem)System.Activator.CreateInstance(itemType)).Sprite.texture.width);
         }
 
         [Fact]
