@@ -124,15 +124,11 @@ namespace CWAPI.Challenges
 {
     public abstract class ModdedChallenge : Challenge
     {
-        /// <summary>Completes the challenge and unlocks its item, queued once as newly unlocked.</summary>
+        /// <summary>Completes the challenge as the game does, puts its item in the pools and saves.</summary>
         public override void UnlockItem()
         {
-            IsCompleted = true;
-            if (ChallengeUnlock != null && !SaveManager.IsItemUnlocked(ChallengeUnlock))
-            {
-                ItemPools.AddNewlyUnlockedItem(ChallengeUnlock);
-                ItemPools.AddItemsToPools(new List<Type> { ChallengeUnlock });
-            }
+            base.UnlockItem();
+            ItemPools.AddItemsToPools(new List<Type> { ChallengeUnlock });
             SaveManager.Save();
         }
     }
