@@ -210,7 +210,7 @@ namespace CursedWordsOrigins
             // Edward counts as selected only when the setting is on and the button is unlocked;
             // otherwise Michael does. For example, with the setting on but no DLC, Michael shows
             // as selected.
-            bool selected = isEdward ? Plugin.UseEdwardBackground.Value && interactable : !Plugin.UseEdwardBackground.Value || !interactable;
+            bool selected = isEdward ? Plugin.UseEdwardBackground.Value && interactable : !Plugin.UseEdwardBackground.Value || !Plugin.OwnsMichaelDlc();
             GameObject choice = new GameObject((isEdward ? "Origins_Edward" : "Origins_Michael") + "Background", typeof(RectTransform), typeof(Image), typeof(Button));
             choice.transform.SetParent(parent, false);
             RectTransform choiceRt = (RectTransform)choice.transform;

@@ -135,6 +135,7 @@ namespace CursedWordsOrigins.Tests
             Transform content = Content(settings, "OriginsVisualsTab", "OriginsVisualsContent");
             Transform edward = content.Find("Origins_EdwardBackground");
             Assert.Equal("EDWARD\nDLC (LOCKED)", Label(edward));
+            Assert.Equal("MICHAEL\nStandard\nSELECTED", Label(content.Find("Origins_MichaelBackground")));
             edward.GetComponent<Button>().onClick.Invoke();
             Assert.True(Plugin.UseEdwardBackground.Value);
             Assert.False(menu.EdwardBackground.activeSelf);
