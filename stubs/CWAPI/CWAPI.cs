@@ -32,11 +32,13 @@ namespace CWAPI
             new Harmony("Purely_K2.CursedAPI").PatchAll(typeof(CursedAPIPlugin).Assembly);
         }
 
-        /// <summary>Runs once every plug-in has woken, so the mods' assemblies are all known.</summary>
+        /// <summary>
+        /// Runs once every plug-in has woken, so the mods' assemblies are all known. Completion is read
+        /// when the game loads its save, not here.
+        /// </summary>
         private void Start()
         {
             Registration.RegisterAll(Chainloader.PluginInfos.Values.Select(plugin => plugin.GetType().Assembly).Distinct());
-            ModdedSaveManager.LoadSaveFromFile();
         }
     }
 

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
 using CWAPI.Saves;
 using CWAPI.Utilities;
 using HarmonyLib;
@@ -18,6 +21,8 @@ namespace CursedWordsOrigins.Tests
             Assert.All(ChallengeUtils.ModdedChallenges, quest => Assert.True(ChallengeRuns.ItemUnlocks.ContainsKey(quest.GetType())));
             GrowingVoidQuest quest = Quest<GrowingVoidQuest>();
             Assert.False(SaveManager.IsItemUnlocked(typeof(MilkyWay)));
+            SaveManager.AddAchievement(new WordsmithAchievement());
+            SaveManager.UnlockItem(typeof(Abacus));
 
             EncounterController encounter = EncounterController.Create();
             Player player = GameStatics.StartRun(new Rodman(), quest, encounter.Dialogue);
@@ -35,6 +40,19 @@ namespace CursedWordsOrigins.Tests
             Assert.True(SaveManager.IsItemUnlocked(typeof(MilkyWay)));
             Assert.True(SaveManager.IsItemUnlocked(new SaveFile(), typeof(MilkyWay)));
             Assert.Equal(4, GameStatics.GetNumberOfStages());
+
+            // The next start of the game begins with nothing loaded (an empty slot stands for that),
+            // starts the plug-ins as the loader does, then the main menu loads the save.
+            GameStatics.SaveSlot = 2;
+            SaveManager.Load();
+            GameStatics.SaveSlot = 1;
+            foreach (BaseUnityPlugin plugin in Chainloader.PluginInfos.Values)
+                plugin.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(plugin, null);
+            MainMenuController.Create().Open();
+            Assert.True(quest.IsCompleted);
+            Assert.Equal(new[] { typeof(WordsmithAchievement) }, SaveManager.GetAchievements().Select(achievement => achievement.AchievementType));
+            Assert.True(SaveManager.IsItemUnlocked(typeof(Abacus)));
+            Assert.Equal(1, BulkUnlockCount(nameof(RainbowUnlock)));
 
             quest.IsCompleted = false;
             SaveManager.CurrentSave.UnlockedBulkUnlocks.Clear();
