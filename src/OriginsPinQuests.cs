@@ -236,8 +236,8 @@ namespace CursedWordsOrigins
         /// </summary>
         public int ConsumableTilesUsedThisStage;
         /// <summary>
-        /// Set when the count is below the quota on leaving a shop; nothing in these patches sets
-        /// it back to false, so once set every later grid is marked as a lost challenge.
+        /// Set when the count is below the quota on leaving a shop; it stays set for the rest of the
+        /// run, so every later grid of the run is marked as a lost challenge.
         /// </summary>
         public bool FailedTributeQuota;
 
@@ -250,6 +250,14 @@ namespace CursedWordsOrigins
             ChallengeName = "Dragon's Tribute";
             Description = "Spend consumable tiles from your rack to satisfy the Dragon's Tribute before advancing each stage. The tribute grows as the run goes on.";
             StartOfChallengeDialogue.Add(("The Red Dragon wants a tribute of consumable tiles each stage. Check the counter, use them whenever they fit, and keep up as the tribute grows.", Emotions.CuriousOpenMouth));
+        }
+
+        /// <summary>Every run of the quest asks for its starting items, so the tribute starts over here.</summary>
+        public override List<Type> GetStartingItems()
+        {
+            TributeStage = ConsumableTilesUsedThisStage = 0;
+            FailedTributeQuota = false;
+            return base.GetStartingItems();
         }
     }
 

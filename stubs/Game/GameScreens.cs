@@ -481,7 +481,10 @@ public class EncounterController : MonoBehaviour
         return encounter;
     }
 
-    /// <summary>Sets up every item, builds the grid and starts its transition.</summary>
+    /// <summary>
+    /// Sets up every item, builds the grid, gives the player the rack of its last step, as the game
+    /// shows it, and starts its transition.
+    /// </summary>
     public Coroutine StartEncounter(bool isReroll = false)
     {
         Player player = GameStatics.GetPlayer();
@@ -489,6 +492,7 @@ public class EncounterController : MonoBehaviour
             item.StartOfEncounterSetUp();
         VizSteps = new List<BoardGenVizInfo>();
         CurrentGrid = GridUtilitySingleton.Instance.GenerateGrid(1, 1, isReroll, VizSteps);
+        player.ConsumableTiles = VizSteps[VizSteps.Count - 1].PlayerConsumableTiles;
         return StartCoroutine(TransitionGridIn());
     }
 

@@ -36,9 +36,6 @@ namespace CursedWordsOrigins.Tests
             OriginsCharacterIntroProgress.ResetSlotProgress(1);
             foreach (var challenge in ChallengeUtils.ModdedChallenges)
                 challenge.IsCompleted = false;
-            RedTileShuffleQuest tribute = Quest<RedTileShuffleQuest>();
-            tribute.TributeStage = tribute.ConsumableTilesUsedThisStage = 0;
-            tribute.FailedTributeQuota = false;
             SteamManager.SetInitializedForTest(false);
             Steamworks.SteamApps.SetOwnedForTest(new Steamworks.AppId_t(0), false);
             Achievements.SetAllUnearnedAchievements();

@@ -57,14 +57,14 @@ namespace CursedWordsOrigins.Tests
         {
             Player player = StartQuest(Quest<RedTileShuffleQuest>(), 1);
             TopBarController topBar = TopBarController.Create();
-            var (_, steps) = Generate();
-            Tile offered = steps.Last().PlayerConsumableTiles[0];
+            EncounterController encounter = EncounterController.Create();
+            encounter.StartEncounter();
+            Tile offered = player.ConsumableTiles[0];
             Assert.Equal(TileType.Red, offered.GetTileType());
             Assert.True(offered.IsConsumable);
-            Assert.Null(Generate(isReroll: true).Steps.Last().PlayerConsumableTiles[0]);
+            Assert.Null(Generate(isReroll: true).Steps.Last().PlayerConsumableTiles[1]);
 
             topBar.Populate();
-            player.ConsumableTiles[0] = offered;
             player.RemoveTileFromInventory(offered, true);
             player.RemoveTileFromInventory(new Tile(), false);
             Assert.Equal("Dragon's Tribute: 1/3", topBar.ChallengeName.text);
@@ -74,6 +74,11 @@ namespace CursedWordsOrigins.Tests
             Assert.Equal(NodeType.Encounter, player.CurrentRunProgress.CurrentNodeType);
             Assert.True(Quest<RedTileShuffleQuest>().FailedTributeQuota);
             Assert.True(Generate().Grid.HasLostChallenge);
+
+            player = StartQuest(Quest<RedTileShuffleQuest>(), 1);
+            encounter.StartEncounter();
+            Assert.False(encounter.CurrentGrid.HasLostChallenge);
+            Assert.Equal(TileType.Red, player.ConsumableTiles[0].GetTileType());
         }
 
         [Fact]
