@@ -197,8 +197,8 @@ namespace CursedWordsOrigins
     {
         /// <summary>
         /// Runs before the panel is built: Edward and Michael get the sprite, the shrink and pulse
-        /// suppression; any other character gets the original transform back and clears the
-        /// suppression.
+        /// suppression; any other character gets the original transform and the animator back and
+        /// clears the suppression.
         /// </summary>
         private static void Prefix(Character character, Image ____characterImage, Animator ____characterAnimator,
             UIElementGenericAnimations ____characterPortraitUIEGA)
@@ -212,6 +212,7 @@ namespace CursedWordsOrigins
             else
             {
                 EdwardArt.RestoreCharacterSelectScale(____characterImage);
+                if (____characterAnimator != null) ____characterAnimator.enabled = true;
                 EdwardArt.SetActiveCharacterPortraitAnimation(null);
             }
         }

@@ -244,7 +244,6 @@ public class CharacterSelectVisualController : MonoBehaviour
     public IEnumerator PopulateElements(Character character)
     {
         _characterImage.sprite = character.CharacterSprite;
-        _characterAnimator.enabled = true;
         int ascension = SaveManager.GetHighestCompletedAscension(character);
         _crownImage.gameObject.SetActive(ascension >= 0);
         if (ascension >= 0)

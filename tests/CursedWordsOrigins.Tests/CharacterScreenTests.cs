@@ -55,6 +55,7 @@ namespace CursedWordsOrigins.Tests
             Assert.Equal(scale, rect.localScale);
             Assert.Equal(position, rect.localPosition);
             Assert.Equal(1, visuals.PortraitAnimations.PulseCount);
+            Assert.True(visuals.PortraitAnimator.enabled);
             Assert.Same(new Rodman().CharacterSprite, visuals.Portrait.sprite);
         }
 
