@@ -215,7 +215,7 @@ namespace CursedWordsOrigins
         {
             Player player = GameStatics.GetPlayer();
 
-            if (player == null || !player.CurrentRunProgress.IsChallengeActive(typeof(RedBlueTideQuest)))
+            if (player?.CurrentRunProgress == null || !player.CurrentRunProgress.IsChallengeActive(typeof(RedBlueTideQuest)))
             {
                 return;
             }

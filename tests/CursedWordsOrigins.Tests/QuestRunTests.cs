@@ -50,6 +50,9 @@ namespace CursedWordsOrigins.Tests
             Assert.Equal("JAM", string.Concat(Enumerable.Range(0, 3).Select(x => replayed.GetTileAtCoordinates(new Vector2Int(x, 1)).Letter)));
             Assert.Equal(6, replayed.GridTiles.Count(tile => tile.IsCopy));
             Assert.Equal(2, replaySteps.Count);
+
+            StartQuest(Quest<RedBlueTideQuest>(), 1).CurrentRunProgress = null;
+            Assert.Single(Generate().Steps);
         }
 
         [Fact]
