@@ -235,7 +235,8 @@ namespace CursedWordsOrigins
                 // 320, x is -166 or +166.
                 float x = column == 0 ? -(buttonWidth / 2f + 6f) : buttonWidth / 2f + 6f;
                 // Rows 0, 1 and 2 give top values of -84, -18 and 48. AddReplayButton negates
-                // these, giving y offsets of 84, 18 and -48 from the content's top edge.
+                // these, giving top edges at y 84, 18 and -48 from the content's centre, like the
+                // texts and the page navigation.
                 float top = -84f + row * 66f;
                 AddReplayButton(
                     content.transform, template, settingsMenu,
@@ -364,8 +365,8 @@ namespace CursedWordsOrigins
         }
 
         /// <summary>
-        /// Builds a 54-unit-tall button anchored to the parent's top centre. It is positioned by x
-        /// and a negated top value, and clicking it replays the given cutscene.
+        /// Builds a 54-unit-tall button, its top edge pivoted on the parent's centre. It is
+        /// positioned by x and a negated top value, and clicking it replays the given cutscene.
         /// </summary>
         private static void AddReplayButton(
             Transform parent,
@@ -389,8 +390,8 @@ namespace CursedWordsOrigins
             button.onClick.AddListener(() => OriginsMainMenuTutorialPatch.ReplayCutscene(settingsMenu, cutscene));
 
             var rect = (RectTransform)buttonObject.transform;
-            rect.anchorMin = new Vector2(0.5f, 1f);
-            rect.anchorMax = new Vector2(0.5f, 1f);
+            rect.anchorMin = new Vector2(0.5f, 0.5f);
+            rect.anchorMax = new Vector2(0.5f, 0.5f);
             rect.pivot = new Vector2(0.5f, 1f);
             rect.anchoredPosition = new Vector2(x, -top);
             rect.sizeDelta = new Vector2(width, 54f);

@@ -30,6 +30,13 @@ namespace CursedWordsOrigins.Tests
 
         private static string Label(Transform button) => button.GetComponentInChildren<TMP_Text>(true).text;
 
+        /// <summary>A point-anchored rect's bottom and top, measured from the centre of a parent of the given height.</summary>
+        private static (float Bottom, float Top) VerticalSpan(RectTransform rect, float parentHeight)
+        {
+            float pivot = (rect.anchorMin.y - 0.5f) * parentHeight + rect.anchoredPosition.y;
+            return (pivot - rect.pivot.y * rect.sizeDelta.y, pivot + (1f - rect.pivot.y) * rect.sizeDelta.y);
+        }
+
         [Fact]
         public void MainMenuPlaysTheIntroductionOnceThenTheDueBeatsLineByLine()
         {
@@ -86,6 +93,10 @@ namespace CursedWordsOrigins.Tests
             Transform content = Content(settings, "OriginsStoryReplayTab", "OriginsStoryReplayContent");
             Assert.Equal(6, content.Cast<Transform>().Count(child => child.name.StartsWith("Replay_")));
             Assert.NotNull(content.Find("Page 1 of 2"));
+            // On a content 460 high, every replay button lies inside it, clear of the texts and the page navigation.
+            var spans = content.Cast<Transform>().ToLookup(child => child.name.StartsWith("Replay_"), child => VerticalSpan((RectTransform)child, 460f));
+            Assert.All(spans[true], button => Assert.True(button.Bottom >= -230f && button.Top <= 230f
+                && spans[false].All(other => button.Top <= other.Bottom || button.Bottom >= other.Top), $"{button}"));
             Assert.Null(content.Find("Story_Previous"));
             content.Find("Story_Next").GetComponent<Button>().Press();
 
