@@ -180,28 +180,28 @@ namespace CursedWordsOrigins
         /// Re-reads the whole file on each call with no cache, so it always reflects the latest
         /// MarkSeen.
         /// </summary>
-        internal static bool HasSeen(string introKey)
+        internal static bool HasSeen(string key)
         {
-            return ReadSeenCharacters().Contains(introKey);
+            return ReadSeenKeys().Contains(key);
         }
 
         /// <summary>
         /// A key already present is not written again, so the file holds no duplicates from this
         /// method.
         /// </summary>
-        internal static void MarkSeen(string introKey)
+        internal static void MarkSeen(string key)
         {
             string path = GetPath(GameStatics.SaveSlot);
-            HashSet<string> seenCharacters = ReadSeenCharacters();
-            if (!seenCharacters.Add(introKey))
+            HashSet<string> seenKeys = ReadSeenKeys();
+            if (!seenKeys.Add(key))
                 return;
 
             // AppendAllText creates the file when it is missing, which is the first mark in a
             // slot.
-            File.AppendAllText(path, introKey + System.Environment.NewLine);
+            File.AppendAllText(path, key + System.Environment.NewLine);
         }
 
-        private static HashSet<string> ReadSeenCharacters()
+        private static HashSet<string> ReadSeenKeys()
         {
             string path = GetPath(GameStatics.SaveSlot);
             if (!File.Exists(path))
