@@ -56,7 +56,7 @@ namespace CursedWordsOrigins
 
             // Reflection handle for SettingsTab's private _optionsGO. Every use is guarded by ?.
             // or happens after a successful GetValue, in case the field is missing.
-            var getOptionsGameObject = HarmonyLib.AccessTools.Field(typeof(SettingsTab), "_optionsGO");
+            var optionsField = HarmonyLib.AccessTools.Field(typeof(SettingsTab), "_optionsGO");
             // The lookup by name means the clone is made only once. Later openings reuse the tab
             // and only refresh its panel.
             var storyTab = ____tabs.FirstOrDefault(tab => tab != null && tab.name == StoryTabName);
@@ -70,7 +70,7 @@ namespace CursedWordsOrigins
                     return;
                 }
 
-                var templateOptions = getOptionsGameObject?.GetValue(templateTab) as GameObject;
+                var templateOptions = optionsField?.GetValue(templateTab) as GameObject;
                 if (templateOptions == null)
                 {
                     Plugin.Log.LogError("Cannot create the Origins story tab because the template options panel is missing.");
@@ -88,7 +88,7 @@ namespace CursedWordsOrigins
                 // Any reference to an object outside the cloned hierarchy keeps pointing at the
                 // original. When the clone's panel is still the template's own panel, a separate
                 // copy is made so the story content never overwrites the template tab's options.
-                GameObject storyPanel = getOptionsGameObject.GetValue(storyTab) as GameObject;
+                GameObject storyPanel = optionsField.GetValue(storyTab) as GameObject;
                 if (storyPanel == null || storyPanel == templateOptions)
                 {
                     storyPanel = UnityEngine.Object.Instantiate(templateOptions, templateOptions.transform.parent);
@@ -97,7 +97,7 @@ namespace CursedWordsOrigins
                 storyPanel.name = StoryPanelName;
                 // Stays hidden until the menu selects this tab.
                 storyPanel.SetActive(false);
-                getOptionsGameObject.SetValue(storyTab, storyPanel);
+                optionsField.SetValue(storyTab, storyPanel);
 
                 var label = storyTab.GetComponentInChildren<TMPro.TMP_Text>(true);
                 if (label != null)
@@ -124,7 +124,7 @@ namespace CursedWordsOrigins
             }
 
             // Read back from the field so new and reused tabs take the same path from here.
-            var storyOptions = getOptionsGameObject?.GetValue(storyTab) as GameObject;
+            var storyOptions = optionsField?.GetValue(storyTab) as GameObject;
             if (storyOptions == null)
             {
                 Plugin.Log.LogError("The Origins story tab is missing its options panel.");

@@ -173,9 +173,9 @@ namespace CursedWordsOrigins
             Player player, Item currentItem, int index, bool isSticker, bool requireCompatible,
             HashSet<Type> maxedStickerTypes, ItemInStock[] stickersInStock, ItemInStock[] stampsInStock)
         {
-            IEnumerable<Item> maxedTransfers = isSticker ? player.Stickers : player.Stamps;
+            IEnumerable<Item> ownedItems = isSticker ? player.Stickers : player.Stamps;
             List<Type> unlockedTypes = (ItemPools.GetUnlockedItems() ?? new List<Item>())
-                .Concat(maxedTransfers ?? Array.Empty<Item>())
+                .Concat(ownedItems ?? Array.Empty<Item>())
                 .Where(item => item != null && item.GetType() != currentItem.GetType() &&
                     (isSticker ? item.IsSticker() : item.IsStamp()) &&
                     (!isSticker || !maxedStickerTypes.Contains(item.GetType())) &&

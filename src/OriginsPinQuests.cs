@@ -330,13 +330,13 @@ namespace CursedWordsOrigins
 
             // Builds a red consumable tile whose letter is drawn from the active vocabulary's
             // weighted alphabet picker.
-            Tile greedCoin = new Tile();
-            greedCoin.SetTileType(TileType.Red);
-            greedCoin.SetLetter(Vocabulary.ActiveLanguageVocabulary.LanguageAlphabet.GetRandomLetterWeighted());
-            greedCoin.SetTileToBeConsumable();
+            Tile tributeTile = new Tile();
+            tributeTile.SetTileType(TileType.Red);
+            tributeTile.SetLetter(Vocabulary.ActiveLanguageVocabulary.LanguageAlphabet.GetRandomLetterWeighted());
+            tributeTile.SetTileToBeConsumable();
             // The array returned by AddTileToArray replaces the step's rack, so the new tile
             // appears on the final visualization step.
-            lastStep.PlayerConsumableTiles = ConsumableTileUtility.AddTileToArray(greedCoin, lastStep.PlayerConsumableTiles);
+            lastStep.PlayerConsumableTiles = ConsumableTileUtility.AddTileToArray(tributeTile, lastStep.PlayerConsumableTiles);
         }
     }
 

@@ -147,11 +147,11 @@ namespace CursedWordsOrigins
                 return;
             }
 
-            Transform existingButtonRow = panel.transform.Find(VisualsContentName);
+            Transform existingContent = panel.transform.Find(VisualsContentName);
             // Destroy is deferred to the end of the frame, so the old row still exists during the
             // loop below. Because it keeps VisualsContentName, the loop leaves it active.
-            if (existingButtonRow != null)
-                UnityEngine.Object.Destroy(existingButtonRow.gameObject);
+            if (existingContent != null)
+                UnityEngine.Object.Destroy(existingContent.gameObject);
 
             // Hides the controls copied from the template panel, so only this content shows.
             foreach (Transform child in panel.transform)
