@@ -127,7 +127,7 @@ namespace CursedWordsOrigins
 			HumanHandsFavouriteSticker = sticker;
 			// Reads the levels to grant from the chosen Human Hands pin's first component, so it
 			// needs a Human Hands in ChosenPins or First throws.
-			HumanHandsStickerLevelsApplied = ((HumanHands)ChosenPins.OfType<HumanHands>().First()).UpgradeableComponents[0].VariableValue;
+			HumanHandsStickerLevelsApplied = ChosenPins.OfType<HumanHands>().First().UpgradeableComponents[0].VariableValue;
 			for (var i = 0; i < HumanHandsStickerLevelsApplied; i++)
 				sticker.Upgrade(0);
 			sticker.IsHumanBoyFavouriteSticker = true;

@@ -55,10 +55,9 @@ namespace CursedWordsOrigins
 
         internal static IDictionary TemporarilyKeepOriginsChallenges()
         {
-            IDictionary original = ChallengeRuns.ItemUnlocks;
             // The Hashtable copy holds every entry, base-game ones included, so the full table can
             // be restored later.
-            IDictionary snapshot = new System.Collections.Hashtable(original);
+            IDictionary snapshot = new System.Collections.Hashtable(ChallengeRuns.ItemUnlocks);
             foreach (Type baseGameChallengeType in ChallengeRuns.ItemUnlocks.Keys
                 .Where(type => !IsOriginsChallenge(type)).ToArray())
             {
