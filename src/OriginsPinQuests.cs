@@ -220,7 +220,7 @@ namespace CursedWordsOrigins
         }
     }
 
-    /// <summary>Tracks whether a stage finishes with enough consumable tiles submitted in SA9's Dragon's Tribute.</summary>
+    /// <summary>Tracks whether a stage finishes with enough consumable tiles submitted in Dragon's Tribute.</summary>
     public sealed class RedTileShuffleQuest : OriginsPinQuest
     {
         /// <summary>
@@ -358,7 +358,7 @@ namespace CursedWordsOrigins
         }
     }
 
-    /// <summary>SA9 can check the submitted consumable tile counter when the stage ends.</summary>
+    /// <summary>Dragon's Tribute can check the submitted consumable tile counter when the stage ends.</summary>
     [HarmonyPatch(typeof(RunProgress), nameof(RunProgress.GoToNextNodeAndGetSceneName))]
     internal static class OriginsDragonTributeStageTransitionPatch
     {
@@ -418,7 +418,7 @@ namespace CursedWordsOrigins
         }
     }
 
-    /// <summary>SA9 checks its tribute once more when the final boss is won.</summary>
+    /// <summary>Dragon's Tribute checks its tribute once more when the final boss is won.</summary>
     [HarmonyPatch(typeof(EncounterController), nameof(EncounterController.ShowEndGame))]
     internal static class OriginsDragonTributeFinalStageCheckPatch
     {
@@ -462,7 +462,7 @@ namespace CursedWordsOrigins
 
     /// <summary>
     /// Keeps the vanilla in-run challenge header reacting to quest progress:
-    /// SA9 shows its live tribute count, and Hands Tied shows the current
+    /// Dragon's Tribute shows its live tribute count, and Hands Tied shows the current
     /// stage's maximum word length.
     /// </summary>
     [HarmonyPatch(typeof(TopBarController))]
@@ -526,7 +526,7 @@ namespace CursedWordsOrigins
         }
     }
 
-    /// <summary>Counts a consumable played to SA9 exactly once, when its slot is folded into the grid.</summary>
+    /// <summary>Counts a consumable played to Dragon's Tribute exactly once, when its slot is folded into the grid.</summary>
     [HarmonyPatch(typeof(Player), nameof(Player.RemoveTileFromInventory))]
     internal static class OriginsDragonTributeConsumableCountPatch
     {
